@@ -452,9 +452,9 @@ namespace MyBoy
                 await thumbFile.DeleteAsync();
             } catch (Exception) {
             }
-            // This must match the URI PinToStart_Click used, which was built from the file's Path,
-            // or the pinned tile is not found.
-            var uri = getEmulatorPageUri("/rom/" + file.Name);
+            // Built from the file's Path, as PinToStart_Click built the tile's URI, so the pinned
+            // tile is found.
+            var uri = getEmulatorPageUri(file.Path);
 
             var pinnedTile =
                 ShellTile.ActiveTiles.FirstOrDefault(

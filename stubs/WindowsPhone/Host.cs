@@ -210,7 +210,12 @@ namespace PhoneStandIn
         /// <summary>The texts a list on the page or the dialog shows, one an item.</summary>
         public static IList<string> Items(string listName)
         {
-            return Get(() => FindNamed<ItemsControl>(listName).Containers.Select(c => TextOf(c.Value)).ToList());
+            return Get(() =>
+            {
+                var list = Tree(Page).Concat(Dialogs.SelectMany(Tree)).OfType<ItemsControl>().FirstOrDefault(l => l.Name == listName);
+                if (list == null) throw new InvalidOperationException("No list named " + listName + " on the screen");
+                return list.Containers.Select(c => TextOf(c.Value)).ToList();
+            });
         }
 
         public static string Describe()
@@ -414,6 +419,18 @@ namespace PhoneStandIn
                 var value = picker.ItemList.FirstOrDefault(i => i.ToString() == item);
                 if (value == null) throw new InvalidOperationException(listPickerName + " has no \"" + item + "\"");
                 return () => picker.SelectedItem = value;
+            });
+        }
+
+        /// <summary>Swipes the pivot on the screen to the tab with that header.</summary>
+        public static void ShowTab(string header)
+        {
+            Act(() =>
+            {
+                var pivot = Screen.OfType<Pivot>().First();
+                int index = pivot.ItemList.Cast<PivotItem>().ToList().FindIndex(p => (string)p.Header == header);
+                if (index < 0) throw new InvalidOperationException("No tab " + header);
+                return () => pivot.SelectedIndex = index;
             });
         }
 
