@@ -29,12 +29,12 @@ namespace MyBoy.Tests
             PhoneFolders.SdCardFolder = null;
             PhoneFolders.PhotosFolder = Photos;
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-            Phone.Output = TextWriter.Null;
+            Phone.Output = Environment.GetEnvironmentVariable("PHONE_TEST_OUTPUT") == null ? TextWriter.Null : Console.Out;
         }
 
         protected void Launch(string uri = null)
         {
-            EmulatorPage.Emulator.closeAllConsoles();
+            EmulatorPage.Emulator.Reset();
             Phone.Launch(() => new App(), uri);
         }
 

@@ -148,6 +148,19 @@ namespace MyBoyComponent
             }
         }
 
+        /// <summary>For the tests: a new app process starts with no consoles and no listeners.</summary>
+        internal void Reset()
+        {
+            closeAllConsoles();
+            ExtKeyPressed = null;
+            ShowMessage = null;
+        }
+
+        /// <summary>For the tests: the active console's ROM, pressed keys and cheats.</summary>
+        internal byte[] ActiveRom { get { lock (sync) return consoles[active].Rom; } }
+        internal int ActiveKeys { get { lock (sync) return consoles[active].Keys; } }
+        internal List<string> ActiveCheats { get { lock (sync) return consoles[active].Cheats; } }
+
         /// <summary>The active console's name, null with none.</summary>
         public string getActiveConsoleName()
         {
@@ -394,7 +407,9 @@ namespace MyBoyComponent
                 Rom = rom,
                 RomChecksum = checksum
             };
+            // The save folder, where the core keeps battery saves, is there from the first console on.
             string path = console.BatteryPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             console.Battery = File.Exists(path) ? File.ReadAllBytes(path) : new byte[BatterySize];
 
             consoles.Add(console);

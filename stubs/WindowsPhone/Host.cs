@@ -207,12 +207,13 @@ namespace PhoneStandIn
             return found;
         }
 
-        /// <summary>The texts a list on the page or the dialog shows, one an item.</summary>
-        public static IList<string> Items(string listName)
+        /// <summary>The texts a list on the page or a dialog shows, one an item; no name: the screen's first list.</summary>
+        public static IList<string> Items(string listName = null)
         {
             return Get(() =>
             {
-                var list = Tree(Page).Concat(Dialogs.SelectMany(Tree)).OfType<ItemsControl>().FirstOrDefault(l => l.Name == listName);
+                var list = (listName == null ? Screen : Tree(Page).Concat(Dialogs.SelectMany(Tree))).OfType<ItemsControl>()
+                    .FirstOrDefault(l => !(l is Pivot) && (listName == null || l.Name == listName));
                 if (list == null) throw new InvalidOperationException("No list named " + listName + " on the screen");
                 return list.Containers.Select(c => TextOf(c.Value)).ToList();
             });
