@@ -159,21 +159,8 @@ namespace System.Windows.Controls
         }
     }
 
-    [ContentProperty("Content")]
-    public class UserControl : Control
+    public class UserControl : ContentControl
     {
-        private UIElement content;
-
-        public UIElement Content
-        {
-            get { return content; }
-            set { content = value; Adopt(value as FrameworkElement); }
-        }
-
-        internal override IEnumerable<FrameworkElement> ChildElements
-        {
-            get { return content is FrameworkElement ? new[] { (FrameworkElement)content } : Enumerable.Empty<FrameworkElement>(); }
-        }
     }
 
     [ContentProperty("Text")]
