@@ -524,6 +524,7 @@ namespace MyBoy
                 bounds.Y = (canvas.ActualHeight - bounds.Height) * 0.5;
 
                 setFocus(createControl(item.Name, bounds));
+                modified = true;
                 messageBox.Dismiss();
             };
 
