@@ -180,11 +180,13 @@ namespace Microsoft.Phone.Controls
             return ((int)supportedOrientations & (int)orientation & 3) != 0;
         }
 
+        /// <summary>A page still at its markup's bare Portrait or Landscape takes the phone's exact one without a change.</summary>
         internal void Rotate(PageOrientation orientation)
         {
             if (Orientation == orientation) return;
+            bool same = Orientation == (orientation & (PageOrientation.Portrait | PageOrientation.Landscape));
             Orientation = orientation;
-            OnOrientationChanged(new OrientationChangedEventArgs(orientation));
+            if (!same) OnOrientationChanged(new OrientationChangedEventArgs(orientation));
         }
 
         protected virtual void OnOrientationChanged(OrientationChangedEventArgs e)
