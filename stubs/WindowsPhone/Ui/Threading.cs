@@ -18,11 +18,6 @@ namespace System.Windows.Threading
         {
             UiThread.Post(_ => a(), null);
         }
-
-        public void BeginInvoke(Delegate d, params object[] args)
-        {
-            UiThread.Post(_ => d.DynamicInvoke(args), null);
-        }
     }
 
     public class DispatcherTimer
