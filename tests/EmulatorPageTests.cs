@@ -243,6 +243,17 @@ namespace MyBoy.Tests
             Play("Zelda.gba");
             Assert.Equal(new[] { "02000000 FF" }, EmulatorPage.Emulator.ActiveCheats);
             Assert.Single(Phone.Messages, m => m.StartsWith("Warning: Some cheats do not match"));
+
+            // A cheat added on the cheats page applies when the game is shown again.
+            CurrentApp.MakeFullForTest();
+            Press(EXT_MENU);
+            Phone.TapMenuItem("cheats");
+            Phone.TapButton("new");
+            Phone.Type("cheatCodes", "02000008:01");
+            Phone.Answer(CustomMessageBoxResult.LeftButton);
+            Phone.Back();
+            Assert.IsType<EmulatorPage>(Phone.Page);
+            Assert.Equal(new[] { "02000000 FF", "02000008 01" }, EmulatorPage.Emulator.ActiveCheats);
         }
 
         [Fact]
