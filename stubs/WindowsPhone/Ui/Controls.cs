@@ -77,26 +77,17 @@ namespace System.Windows.Controls
         public GridLength Height { get; set; }
     }
 
-    public class ColumnDefinition
-    {
-        public GridLength Width { get; set; }
-    }
-
     public class Grid : Panel
     {
         public Grid()
         {
             RowDefinitions = new List<RowDefinition>();
-            ColumnDefinitions = new List<ColumnDefinition>();
         }
 
         public List<RowDefinition> RowDefinitions { get; private set; }
-        public List<ColumnDefinition> ColumnDefinitions { get; private set; }
 
         public static void SetRow(UIElement element, int value) { element.SetAttached("Grid.Row", value); }
         public static int GetRow(UIElement element) { return (int?)element.GetAttached("Grid.Row") ?? 0; }
-        public static void SetColumn(UIElement element, int value) { element.SetAttached("Grid.Column", value); }
-        public static int GetColumn(UIElement element) { return (int?)element.GetAttached("Grid.Column") ?? 0; }
     }
 
     public enum Orientation { Vertical, Horizontal }
@@ -113,24 +104,6 @@ namespace System.Windows.Controls
         public static double GetLeft(UIElement element) { return (double?)element.GetAttached("Canvas.Left") ?? 0; }
         public static void SetTop(UIElement element, double value) { element.SetAttached("Canvas.Top", value); }
         public static double GetTop(UIElement element) { return (double?)element.GetAttached("Canvas.Top") ?? 0; }
-    }
-
-    [ContentProperty("Child")]
-    public class Border : FrameworkElement
-    {
-        private UIElement child;
-
-        public Brush Background { get; set; }
-        public UIElement Child
-        {
-            get { return child; }
-            set { child = value; Adopt(value as FrameworkElement); }
-        }
-
-        internal override IEnumerable<FrameworkElement> ChildElements
-        {
-            get { return child is FrameworkElement ? new[] { (FrameworkElement)child } : Enumerable.Empty<FrameworkElement>(); }
-        }
     }
 
     public class Control : FrameworkElement
@@ -180,17 +153,11 @@ namespace System.Windows.Controls
         public string Text
         {
             get { return text; }
-            set { text = value ?? ""; TargetChanged("Text"); if (TextChanged != null) TextChanged(this, new RoutedEventArgs { OriginalSource = this }); }
+            set { text = value ?? ""; TargetChanged("Text"); }
         }
 
         public bool AcceptsReturn { get; set; }
         public TextWrapping TextWrapping { get; set; }
-
-        public event RoutedEventHandler TextChanged;
-    }
-
-    public class Button : ButtonBase
-    {
     }
 
     public class CheckBox : ToggleButton

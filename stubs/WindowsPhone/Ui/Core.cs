@@ -34,8 +34,6 @@ namespace System.Windows
     }
 
     public enum Visibility { Visible, Collapsed }
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { NoWrap, Wrap }
 
     public class RoutedEventArgs : EventArgs
@@ -83,16 +81,12 @@ namespace System.Windows
         }
 
         public string Name { get; set; }
-        public object Tag { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public double MinWidth { get; set; }
         public double MinHeight { get; set; }
         public double MaxWidth { get; set; }
         public double MaxHeight { get; set; }
         public Thickness Margin { get; set; }
-        public HorizontalAlignment HorizontalAlignment { get; set; }
-        public VerticalAlignment VerticalAlignment { get; set; }
         public Style Style { get; set; }
         public ResourceDictionary Resources { get; set; }
         public DependencyObject Parent { get; internal set; }

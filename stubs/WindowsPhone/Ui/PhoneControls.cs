@@ -150,7 +150,6 @@ namespace Microsoft.Phone.Controls
         public object RightButtonContent { get; set; }
         public bool IsLeftButtonEnabled { get; set; }
         public bool IsRightButtonEnabled { get; set; }
-        public bool IsFullScreen { get; set; }
 
         public event EventHandler<DismissingEventArgs> Dismissing;
         public event EventHandler<DismissedEventArgs> Dismissed;

@@ -20,11 +20,6 @@ namespace System.Windows.Threading
         }
     }
 
-    public class DispatcherTimer
-    {
-        public TimeSpan Interval { get; set; }
-    }
-
     internal class UiSynchronizationContext : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object state)
