@@ -753,7 +753,7 @@ namespace MyBoy
             ApplicationBar.MenuItems.Add(cheatsButton);
             cheatsButton.Click += (s, e) =>
             {
-                NavigationService.Navigate(new Uri("/CheatsPage.xaml?rom=" + romName, UriKind.Relative));
+                NavigationService.Navigate(new Uri("/CheatsPage.xaml?rom=" + Uri.EscapeDataString(romName), UriKind.Relative));
             };
 
             ApplicationBarMenuItem linkMenu = new ApplicationBarMenuItem

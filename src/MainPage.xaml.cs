@@ -604,7 +604,7 @@ namespace MyBoy
         {
             var fileName = getFileNameFromContextMenu(sender);
             var gameName = System.IO.Path.GetFileNameWithoutExtension(fileName);
-            NavigationService.Navigate(new Uri("/CheatsPage.xaml?rom=" + gameName, UriKind.Relative));
+            NavigationService.Navigate(new Uri("/CheatsPage.xaml?rom=" + Uri.EscapeDataString(gameName), UriKind.Relative));
         }
 
         private void romList_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -236,15 +236,15 @@ namespace MyBoy.Tests
         [Fact]
         public void EnabledCheatsApplyOnLoadAndAMismatchWarnsOnce()
         {
-            Write(Local, "rom/Zelda.gba", Rom());
-            Write(Local, "cheat/Zelda.cht", System.Text.Encoding.UTF8.GetBytes(
+            Write(Local, "rom/Zelda #1.gba", Rom());
+            Write(Local, "cheat/Zelda #1.cht", System.Text.Encoding.UTF8.GetBytes(
                 "<cheats>\n<cheat type=\"raw\" name=\"a\">\n<code>02000000 FF</code>\n<code>09000000 01</code>\n</cheat>\n" +
                 "<cheat type=\"raw\" enabled=\"false\" name=\"b\">\n<code>02000004 01</code>\n</cheat>\n</cheats>"));
-            Play("Zelda.gba");
+            Play("Zelda #1.gba");
             Assert.Equal(new[] { "02000000 FF" }, EmulatorPage.Emulator.ActiveCheats);
             Assert.Single(Phone.Messages, m => m.StartsWith("Warning: Some cheats do not match"));
 
-            // A cheat added on the cheats page applies when the game is shown again.
+            // A cheat added on the cheats page applies when the game is shown again, with a '#' in its name.
             CurrentApp.MakeFullForTest();
             Press(EXT_MENU);
             Phone.TapMenuItem("cheats");

@@ -4,6 +4,7 @@ using System.Windows;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using PhoneStandIn;
+using Windows.ApplicationModel.Store;
 using Xunit;
 
 namespace MyBoy.Tests
@@ -168,20 +169,28 @@ namespace MyBoy.Tests
         }
 
         [Fact]
-        public void ErasesBatterySaveSlotsOnlyAndOpensCheats()
+        public void ErasesBatterySaveSlotsOnlyAndEditsCheatsThatApplyOnPlay()
         {
-            Write(Local, "rom/Kirby.gba", Rom());
-            foreach (var name in new[] { "Kirby.sav", "Kirby.2.sav", "Kirby.4.sav", "Kirby.5.sav", "Kirby.st0" })
+            Write(Local, "rom/Mario & Luigi.gba", Rom());
+            foreach (var name in new[] { "Mario & Luigi.sav", "Mario & Luigi.2.sav", "Mario & Luigi.4.sav", "Mario & Luigi.5.sav", "Mario & Luigi.st0" })
                 Write(Local, "save/" + name, new byte[] { 1 });
             Launch();
 
-            Phone.TapContextMenu("Kirby.gba", "erase battery save");
+            Phone.TapContextMenu("Mario & Luigi.gba", "erase battery save");
             Phone.Answer(CustomMessageBoxResult.LeftButton);
-            Assert.Equal(new[] { "Kirby.5.sav", "Kirby.st0" }, Directory.GetFiles(Path.Combine(Local, "save")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "Mario & Luigi.5.sav", "Mario & Luigi.st0" }, Directory.GetFiles(Path.Combine(Local, "save")).Select(Path.GetFileName).OrderBy(n => n));
 
-            Phone.TapContextMenu("Kirby.gba", "edit cheats");
+            Phone.Get(() => { CurrentApp.MakeFullForTest(); return 0; });
+            Phone.TapContextMenu("Mario & Luigi.gba", "edit cheats");
             Assert.IsType<CheatsPage>(Phone.Page);
-            Assert.Equal("Kirby", Phone.Get(() => Phone.Page.NavigationContext.QueryString["rom"]));
+            Phone.TapButton("new");
+            Phone.Type("cheatCodes", "02003000 05");
+            Phone.Answer(CustomMessageBoxResult.LeftButton);
+            Phone.Back();
+            Assert.Equal(new[] { "Mario & Luigi.cht" }, Directory.GetFiles(Path.Combine(Local, "cheat")).Select(Path.GetFileName));
+
+            Phone.TapItem("Mario & Luigi.gba");
+            Assert.Equal(new[] { "02003000 05" }, EmulatorPage.Emulator.ActiveCheats);
         }
 
         [Fact]

@@ -267,6 +267,8 @@ namespace Microsoft.Phone.Controls
 
             Uri mapped = UriMapper != null ? UriMapper.MapUri(source) : source;
             string text = mapped.OriginalString;
+            int hash = text.IndexOf('#');
+            if (hash >= 0) text = text.Substring(0, hash);
             int q = text.IndexOf('?');
             string path = q < 0 ? text : text.Substring(0, q);
             PhoneApplicationPage page;
