@@ -108,8 +108,8 @@ namespace MyBoy
                     using (Stream stream = e.Argument as Stream)
                     using (Stream romStream = openRomStream(stream))
                     {
-                        // Length comes from the ROM stream; for a zip entry this is the zip
-                        // stream's own length, and the cast assumes the ROM fits in an int.
+                        // Length comes from the ROM stream; for a zip entry this is the entry's
+                        // uncompressed size, and the cast assumes the ROM fits in an int.
                         int length = (int)romStream.Length;
                         // The static buffer is kept between loads and only replaced when too
                         // small, so a smaller ROM reuses a larger buffer and the real size is
@@ -521,6 +521,15 @@ namespace MyBoy
                 {
                     if (entry.IsFile && MainPage.isGBAFile(entry.Name))
                     {
+                        // An entry written with a data descriptor has no size in its header, so
+                        // its Length is unknown; it is read into memory, whose Length is its size.
+                        if (entry.Size < 0)
+                        {
+                            MemoryStream entryStream = new MemoryStream();
+                            zipStream.CopyTo(entryStream);
+                            entryStream.Position = 0;
+                            return entryStream;
+                        }
                         return zipStream;
                     }
                 }

@@ -466,10 +466,13 @@ namespace MyBoy
             if (deleteSaves) {
                 try {
                     var saveFolder = await ApplicationData.Current.LocalFolder.GetFolderAsync("save");
-                    try {
-                        var saveFile = await saveFolder.GetFileAsync(romFileName + ".sav");
-                        await saveFile.DeleteAsync();
-                    } catch (Exception) {
+                    // Battery save slots 0 to 3, named as deleteBatterySave names them.
+                    for (int number = 0; number < 4; number++) {
+                        try {
+                            var saveFile = await saveFolder.GetFileAsync(getSavFileName(file.Name, number));
+                            await saveFile.DeleteAsync();
+                        } catch (Exception) {
+                        }
                     }
 
                     // Save states .st0 through .st9 each have a .jpg thumbnail. A missing state

@@ -63,21 +63,24 @@ namespace MyBoy.Tests
         [Fact]
         public void LoadsTheFirstGameOfAZipAndGoesBackFromAZipWithNoGameOrAMissingFile()
         {
-            var zip = new MemoryStream();
-            using (var output = new ZipOutputStream(zip))
+            // Written where it can't seek back, a zip gives each entry's size after its data.
+            foreach (var zipped in new[] { new MemoryStream(), new UnseekableStream() })
             {
-                foreach (var entry in new[] { "readme.txt", "dir/Game.bin", "Other.gba" })
+                using (var output = new ZipOutputStream(zipped))
                 {
-                    output.PutNextEntry(new ZipEntry(entry));
-                    output.Write(Rom(seed: entry.Length), 0, 1024);
+                    foreach (var entry in new[] { "readme.txt", "dir/Game.bin", "Other.gba" })
+                    {
+                        output.PutNextEntry(new ZipEntry(entry));
+                        output.Write(Rom(seed: entry.Length), 0, 1024);
+                    }
                 }
+                Write(Local, "rom/Zipped.gba", zipped.ToArray());
+                Play("Zipped.gba");
+                Assert.Equal(Rom(seed: "dir/Game.bin".Length), EmulatorPage.Emulator.ActiveRom);
+                Phone.Close();
             }
-            Write(Local, "rom/Zipped.gba", zip.ToArray());
-            Play("Zipped.gba");
-            Assert.Equal(Rom(seed: "dir/Game.bin".Length), EmulatorPage.Emulator.ActiveRom);
-            Phone.Close();
 
-            zip = new MemoryStream();
+            var zip = new MemoryStream();
             using (var output = new ZipOutputStream(zip))
             {
                 output.PutNextEntry(new ZipEntry("readme.txt"));
@@ -273,6 +276,11 @@ namespace MyBoy.Tests
             Phone.ComeBack();
             Assert.False(BarShown);
             Assert.Equal(1, EmulatorPage.Emulator.getNumConsoles());
+        }
+
+        private class UnseekableStream : MemoryStream
+        {
+            public override bool CanSeek => false;
         }
     }
 }
