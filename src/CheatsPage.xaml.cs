@@ -241,15 +241,15 @@ using MyBoy.Resources;
 
 #endregion
 
-#region Private endpoints
+#region Helper methods
 
         public async static Task loadCheats(ICollection<Cheat> cheats, string romName)
         {
             StorageFile file = null;
             try
             {
-                StorageFolder gbdir = await ApplicationData.Current.LocalFolder.CreateFolderAsync("cheat", CreationCollisionOption.OpenIfExists);
-                file = await gbdir.GetFileAsync(romName + ".cht");
+                StorageFolder cheatFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("cheat", CreationCollisionOption.OpenIfExists);
+                file = await cheatFolder.GetFileAsync(romName + ".cht");
             }
             catch (Exception)
             {

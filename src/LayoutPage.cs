@@ -735,22 +735,22 @@ namespace MyBoy
                     Rect bounds = new Rect();
                     while ((text = await reader.ReadLineAsync()) != null)
                     {
-                        int ch = text.IndexOf('=');
+                        int equalsIndex = text.IndexOf('=');
                         // Lines with no '=' or with nothing after it are skipped.
-                        if (ch < 0 || ch >= text.Length - 1)
+                        if (equalsIndex < 0 || equalsIndex >= text.Length - 1)
                         {
                             continue;
                         }
 
-                        string name = text.Substring(0, ch).Trim();
-                        string value = text.Substring(ch + 1).Trim();
+                        string name = text.Substring(0, equalsIndex).Trim();
+                        string value = text.Substring(equalsIndex + 1).Trim();
                         if (!name.EndsWith(".bounds"))
                         {
                             continue;
                         }
 
-                        string[] vs = value.Split(',');
-                        if (vs.Length != 4)
+                        string[] parts = value.Split(',');
+                        if (parts.Length != 4)
                         {
                             continue;
                         }
@@ -759,10 +759,10 @@ namespace MyBoy
                         {
                             // A value that isn't a number throws here and only that line is
                             // dropped.
-                            bounds.X = (double)Convert.ToInt32(vs[0]);
-                            bounds.Y = (double)Convert.ToInt32(vs[1]);
-                            bounds.Width = (double)Convert.ToInt32(vs[2]);
-                            bounds.Height = (double)Convert.ToInt32(vs[3]);
+                            bounds.X = (double)Convert.ToInt32(parts[0]);
+                            bounds.Y = (double)Convert.ToInt32(parts[1]);
+                            bounds.Width = (double)Convert.ToInt32(parts[2]);
+                            bounds.Height = (double)Convert.ToInt32(parts[3]);
 
                             // Strips the 7-character ".bounds" suffix. A name already seen makes
                             // Add throw, so the first entry wins.
@@ -887,8 +887,8 @@ namespace MyBoy
 
         private static System.Windows.Rect getKeypadBounds(PageOrientation orientation)
         {
-            double w0 = Application.Current.Host.Content.ActualWidth;
-            double h0 = Application.Current.Host.Content.ActualHeight;
+            double hostWidth = Application.Current.Host.Content.ActualWidth;
+            double hostHeight = Application.Current.Host.Content.ActualHeight;
 
             double left, top, right, bottom;
             if ((orientation & PageOrientation.Portrait) != PageOrientation.None)
@@ -896,18 +896,18 @@ namespace MyBoy
                 // Portrait keypad area: a 376 px band along the bottom, inset one grid cell on the
                 // sides and bottom.
                 left = GRID_SIZE;
-                right = w0 - GRID_SIZE;
-                top = h0 - 376;
-                bottom = h0 - GRID_SIZE;
+                right = hostWidth - GRID_SIZE;
+                top = hostHeight - 376;
+                bottom = hostHeight - GRID_SIZE;
             }
             else
             {
                 // Landscape keypad area: the full rotated screen, inset 48 px left and right and
                 // one grid cell at the bottom.
                 left = 768 - 720;
-                right = h0 - 48;
+                right = hostHeight - 48;
                 top = 0;
-                bottom = w0 - GRID_SIZE;
+                bottom = hostWidth - GRID_SIZE;
             }
 
             return new System.Windows.Rect(left, top, right - left, bottom - top);

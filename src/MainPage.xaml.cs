@@ -228,16 +228,16 @@ namespace MyBoy
             };
             buyButton.Click += (s, e) => TrialExperienceHelper.Buy();
 
-            var appBarMenuItem1 = new ApplicationBarMenuItem {
+            var reviewMenuItem = new ApplicationBarMenuItem {
                 Text = "review"
             };
-            ApplicationBar.MenuItems.Add(appBarMenuItem1);
-            appBarMenuItem1.Click += (s, e) => new MarketplaceReviewTask().Show();
-            var appBarMenuItem2 = new ApplicationBarMenuItem {
+            ApplicationBar.MenuItems.Add(reviewMenuItem);
+            reviewMenuItem.Click += (s, e) => new MarketplaceReviewTask().Show();
+            var aboutMenuItem = new ApplicationBarMenuItem {
                 Text = "about"
             };
-            ApplicationBar.MenuItems.Add(appBarMenuItem2);
-            appBarMenuItem2.Click += (s, e) => NavigationService.Navigate(new Uri("/AboutPage.xaml", UriKind.Relative));
+            ApplicationBar.MenuItems.Add(aboutMenuItem);
+            aboutMenuItem.Click += (s, e) => NavigationService.Navigate(new Uri("/AboutPage.xaml", UriKind.Relative));
         }
 
         private void OnLicenseChanged()
@@ -478,11 +478,11 @@ namespace MyBoy
                     // Save states .st0 through .st9 each have a .jpg thumbnail. A missing state
                     // throws before its thumbnail is touched, so that slot is skipped.
                     for (int i = 0; i <= 9; i++) {
-                        var sarFileName = romFileName + ".st" + i;
+                        var stateFileName = romFileName + ".st" + i;
                         try {
-                            var saveFile = await saveFolder.GetFileAsync(sarFileName);
+                            var saveFile = await saveFolder.GetFileAsync(stateFileName);
                             await saveFile.DeleteAsync();
-                            var thumbFile = await saveFolder.GetFileAsync(sarFileName + ".jpg");
+                            var thumbFile = await saveFolder.GetFileAsync(stateFileName + ".jpg");
                             await thumbFile.DeleteAsync();
                         } catch (Exception) {
                         }
@@ -663,9 +663,9 @@ namespace MyBoy
             for (int number = 0; number < maxSaves; number++) {
                 // romFile.Path is a full SD card path, so the save is looked up next to the game
                 // in the same folder.
-                var sarFileName = getSavFileName(romFile.Path, number);
+                var savFileName = getSavFileName(romFile.Path, number);
                 try {
-                    using (var sdFile = await sdCard.GetFileAsync(sarFileName)) {
+                    using (var sdFile = await sdCard.GetFileAsync(savFileName)) {
                         if (folder == null) {
                             folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("save",
                                 CreationCollisionOption.OpenIfExists);
