@@ -67,7 +67,7 @@ namespace MyBoy
         void OnSettingChanged(String key)
         {
             // Only the controller setting matters here; other keys are ignored.
-            if (key == "useMogaController")
+            if (key == AppSettings.KEY_USE_MOGA_CONTROLLER)
             {
                 // Turning the setting on replaces MogaController with a new connected instance
                 // without closing any existing one.

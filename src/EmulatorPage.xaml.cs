@@ -956,7 +956,7 @@ namespace MyBoy
         /// Reads a gzipped state from save/&lt;rom&gt;.st&lt;slot&gt;; a missing file returns false
         /// before the trial check, so the buy dialog only shows when a state exists.
         /// </summary>
-        async Task<bool> loadState(int slot = 0)
+        async Task<bool> loadState(int slot = STATE_SLOT_QUICK)
         {
             string filename = romName + ".st" + slot;
             StorageFile saveFile = null;
@@ -998,7 +998,7 @@ namespace MyBoy
         /// Writes the gzipped state and then a JPEG preview next to it; the preview is optional, so
         /// only the state write decides the result.
         /// </summary>
-        private bool saveState(int slot = 0)
+        private bool saveState(int slot = STATE_SLOT_QUICK)
         {
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -1084,7 +1084,7 @@ namespace MyBoy
 
             StorageFolder folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("save", CreationCollisionOption.OpenIfExists);
 
-            int[] slots = loading ? new int[] { 10, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 } : new int[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
+            int[] slots = loading ? new int[] { STATE_SLOT_AUTO, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 } : new int[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
 
             foreach (int slot in slots)
             {
@@ -1292,16 +1292,17 @@ namespace MyBoy
         #endregion
 
         /// <summary>
-        /// 1 locks landscape, 2 locks portrait, any other value allows both.
+        /// ORIENTATION_LANDSCAPE locks landscape, ORIENTATION_PORTRAIT locks portrait, any other
+        /// value allows both.
         /// </summary>
         private void setScreenOrientation(int orientation)
         {
             switch (orientation)
             {
-                case 1:
+                case AppSettings.ORIENTATION_LANDSCAPE:
                     SupportedOrientations = SupportedPageOrientation.Landscape;
                     break;
-                case 2:
+                case AppSettings.ORIENTATION_PORTRAIT:
                     SupportedOrientations = SupportedPageOrientation.Portrait;
                     break;
                 default:

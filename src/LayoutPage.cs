@@ -813,11 +813,11 @@ namespace MyBoy
             video.Height = height;
             // Fits a 3:2 picture to the height first, then to the width if too wide. Example:
             // 480x800 portrait gives 1200 > 480, so the picture becomes 480x320.
-            video.Width = height * 240.0 / 160.0;
+            video.Width = height * VIDEO_WIDTH / VIDEO_HEIGHT;
             if (video.Width > width)
             {
                 video.Width = width;
-                video.Height = width * 160.0 / 240.0;
+                video.Height = width * VIDEO_HEIGHT / VIDEO_WIDTH;
             }
             // Centred horizontally and snapped to the grid, at the top edge.
             video.X = alignToGrid((width - video.Width) * 0.5);
