@@ -339,8 +339,7 @@ using MyBoy.Resources;
 
             // Only the first line decides the type, so mixing formats is caught later by the
             // parser.
-            var firstLength = codes[0].Length;
-            switch (firstLength)
+            switch (codes[0].Length)
             {
                 // 8:8 Actual+Raw
                 case 10:

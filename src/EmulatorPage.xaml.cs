@@ -703,7 +703,7 @@ namespace MyBoy
                 }
             };
 
-            ApplicationBarIconButton fastForwardButton = new ApplicationBarIconButton
+            fastForwardButton = new ApplicationBarIconButton
             {
                 IconUri = new Uri("/Images/fast_forward.png", UriKind.Relative),
                 Text = "fast forward"
@@ -714,9 +714,8 @@ namespace MyBoy
                 toggleFastForward();
                 resumeEmulator();
             };
-            this.fastForwardButton = fastForwardButton;
 
-            ApplicationBarIconButton switchConsoleButton = new ApplicationBarIconButton
+            switchConsoleButton = new ApplicationBarIconButton
             {
                 IconUri = new Uri("/Images/switch_console.png", UriKind.Relative),
                 Text = "switch"
@@ -727,7 +726,6 @@ namespace MyBoy
             {
                 showSwitchConsoleDialog();
             };
-            this.switchConsoleButton = switchConsoleButton;
 
 
             // II. Menu
@@ -765,16 +763,15 @@ namespace MyBoy
                 NavigationService.Navigate(new Uri("/CheatsPage.xaml?rom=" + Uri.EscapeDataString(romName), UriKind.Relative));
             };
 
-            ApplicationBarMenuItem linkMenu = new ApplicationBarMenuItem
+            linkLocalMenuItem = new ApplicationBarMenuItem
             {
                 Text = "link local"
             };
-            ApplicationBar.MenuItems.Add(linkMenu);
-            linkMenu.Click += (s, e) =>
+            ApplicationBar.MenuItems.Add(linkLocalMenuItem);
+            linkLocalMenuItem.Click += (s, e) =>
             {
                 showLinkLocalDialog();
             };
-            linkLocalMenuItem = linkMenu;
 
             ApplicationBarMenuItem settingsMenu = new ApplicationBarMenuItem
             {

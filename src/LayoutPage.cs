@@ -699,7 +699,7 @@ namespace MyBoy
             // written, so a saved layout is never overwritten.
             try
             {
-                StorageFile file = await folder.GetFileAsync(getLayoutFileName(orientation));
+                await folder.GetFileAsync(getLayoutFileName(orientation));
             }
             catch (Exception)
             {
@@ -759,10 +759,10 @@ namespace MyBoy
                         {
                             // A value that isn't a number throws here and only that line is
                             // dropped.
-                            bounds.X = (double)Convert.ToInt32(parts[0]);
-                            bounds.Y = (double)Convert.ToInt32(parts[1]);
-                            bounds.Width = (double)Convert.ToInt32(parts[2]);
-                            bounds.Height = (double)Convert.ToInt32(parts[3]);
+                            bounds.X = Convert.ToInt32(parts[0]);
+                            bounds.Y = Convert.ToInt32(parts[1]);
+                            bounds.Width = Convert.ToInt32(parts[2]);
+                            bounds.Height = Convert.ToInt32(parts[3]);
 
                             // Strips the 7-character ".bounds" suffix. A name already seen makes
                             // Add throw, so the first entry wins.
